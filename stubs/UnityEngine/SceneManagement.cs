@@ -1,6 +1,7 @@
 // Stand-in for the Unity engine (not Unity's code): the scene manager records loaded scenes by
 // name; no scene files exist. A load takes effect at the start of the next frame; a single load
-// destroys every object not kept with DontDestroyOnLoad, as in the engine.
+// destroys every object not kept with DontDestroyOnLoad, as in the engine. Until then the scene
+// can be found by name, not yet loaded.
 using System.Collections.Generic;
 using System.Linq;
 
@@ -23,6 +24,7 @@ namespace UnityEngine.SceneManagement
     public static class SceneManager
     {
         internal static readonly List<string> mLoaded = new List<string>();
+        private static readonly List<string> mPending = new List<string>();
 
         public static void LoadScene(string sceneName, LoadSceneMode mode = LoadSceneMode.Single)
         {
@@ -32,6 +34,7 @@ namespace UnityEngine.SceneManagement
         public static AsyncOperation LoadSceneAsync(string sceneName, LoadSceneMode mode = LoadSceneMode.Single)
         {
             var operation = new AsyncOperation();
+            mPending.Add(sceneName);
             Engine.mFrameStartActions.Add(() =>
             {
                 if (mode == LoadSceneMode.Single)
@@ -39,6 +42,7 @@ namespace UnityEngine.SceneManagement
                     mLoaded.Clear();
                     foreach (var go in Engine.mObjects.Where(o => !o.mDontDestroyOnLoad).ToArray()) go.DestroyNow();
                 }
+                mPending.Remove(sceneName);
                 mLoaded.Add(sceneName);
                 operation.progress = 1;
                 operation.isDone = true;
@@ -54,7 +58,7 @@ namespace UnityEngine.SceneManagement
 
         public static Scene GetSceneByName(string name)
         {
-            return mLoaded.Contains(name) ? new Scene { name = name } : new Scene();
+            return mLoaded.Contains(name) || mPending.Contains(name) ? new Scene { name = name } : new Scene();
         }
     }
 }
