@@ -1,0 +1,8 @@
+namespace Blaze.Loaders
+{
+    public enum LoadAssetMode
+    {
+        Sync,
+        Async
+    }
+}
