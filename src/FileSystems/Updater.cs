@@ -210,6 +210,9 @@ namespace Blaze.FileSystems
                 throw new InvalidOperationException();
             }
 
+            // Silent updaters auto-confirm; otherwise mConfirmed is reset and run waits in
+            // Pending for Confirm.
+            mConfirmed = Silent;
             // At most mMaxWorkerCount updaters run at once; later ones wait in the static queue
             // and are started from the finally block of a finishing run.
             if (mWorkingCount >= mMaxWorkerCount)
@@ -219,9 +222,6 @@ namespace Blaze.FileSystems
             }
             else
             {
-                // Silent updaters auto-confirm; otherwise mConfirmed is reset and run waits in
-                // Pending for Confirm.
-                mConfirmed = Silent;
                 doWork();
             }
         }
