@@ -123,13 +123,18 @@ namespace Blaze.Tests
             Run(() => loaders.All(l => l.IsDone));
             Assert.Equal(new[] { "web", "persistent", "streaming" }, loaders.Select(l => Encoding.UTF8.GetString(l.Bytes)));
 
-            var failures = new List<float>();
-            Application.LogCallback onLog = (message, trace, type) => failures.Add(Time.time);
-            Application.logMessageReceived += onLog;
+            // Each wait runs from a failed try (its request dropped) until the next request starts.
+            var waits = new List<float>();
+            float failedAt = 0;
             var failing = AssetLoaderPool.Get<UnityWebRequestLoader>(server.Url + "/none").FluentStart();
-            Run(() => failing.IsDone);
-            Application.logMessageReceived -= onLog;
-            Assert.Equal(new[] { 1, 2, 3 }, failures.Zip(failures.Skip(1), (a, b) => (int)(b - a)));
+            Run(() =>
+            {
+                if (failing.UnityWebRequest == null && failedAt < 0) failedAt = Time.time;
+                if (failing.UnityWebRequest != null && failedAt > 0) waits.Add(Time.time - failedAt);
+                if (failing.UnityWebRequest != null) failedAt = -1;
+                return failing.IsDone;
+            });
+            Assert.Equal(new[] { 1, 2, 3 }, waits.Select(w => (int)Math.Round(w)));
             Assert.Equal(4, server.Requests.Count(r => r == "/none"));
             Assert.True(!failing.IsOk && failing.Error != null);
         }
