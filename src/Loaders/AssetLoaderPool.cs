@@ -8,18 +8,16 @@ namespace Blaze.Loaders
     /// </summary>
     public static class AssetLoaderPool
     {
-        private static readonly Dictionary<string, Entry>          mEntries = new Dictionary<string, Entry>();
-        private static readonly Dictionary<AssetLoaderBase, string> mKeys    = new Dictionary<AssetLoaderBase, string>();
+        private static readonly Dictionary<string, Entry> mEntries = new Dictionary<string, Entry>();
 
         public static T Get<T>(string uri) where T : AssetLoaderBase, new()
         {
-            string key = typeof(T).FullName + "|" + uri;
+            string key = getKey(typeof(T), uri);
             Entry entry;
             if (!mEntries.TryGetValue(key, out entry))
             {
                 entry = new Entry {Loader = new T {Uri = uri}};
                 mEntries.Add(key, entry);
-                mKeys.Add(entry.Loader, key);
             }
 
             entry.Count++;
@@ -28,13 +26,18 @@ namespace Blaze.Loaders
 
         public static void Put(AssetLoaderBase loader)
         {
-            string key;
-            if (loader == null || !mKeys.TryGetValue(loader, out key))
+            if (loader == null)
             {
                 return;
             }
 
-            var entry = mEntries[key];
+            string key = getKey(loader.GetType(), loader.Uri);
+            Entry entry;
+            if (!mEntries.TryGetValue(key, out entry) || entry.Loader != loader)
+            {
+                return;
+            }
+
             entry.Count--;
             if (entry.Count > 0)
             {
@@ -42,8 +45,12 @@ namespace Blaze.Loaders
             }
 
             mEntries.Remove(key);
-            mKeys.Remove(loader);
             loader.OnPut();
+        }
+
+        private static string getKey(System.Type type, string uri)
+        {
+            return type.FullName + "|" + uri;
         }
 
         private class Entry
