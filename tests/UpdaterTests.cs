@@ -34,7 +34,8 @@ namespace Blaze.Tests
         public void FetchesIndexesWaitsForConfirmAndDownloadsWhatIsMissing()
         {
             byte[] a = bytes(300000, 1), b = bytes(200000, 2), shared = bytes(100000, 3), c = bytes(400000, 4);
-            var indexSizes = index("ui", a, b, shared) + index("sound", shared, c);
+            index("ui", a, b, shared);
+            index("sound", shared, c);
             // b is here already: a, shared (once) and c are missing.
             write(mFs.Root + "/objects/" + sha1(b), b);
             var u = updater(mFs, "ui", "sound");
@@ -56,10 +57,9 @@ namespace Blaze.Tests
             {
                 Assert.Equal(o, File.ReadAllBytes(mFs.Root + "/objects/" + sha1(o)));
             }
-            // The downloaded size counts the index downloads too.
-            Assert.Equal(800000 + indexSizes, u.GetStatistics().DownloadedSize);
+            Assert.Equal(800000, u.GetStatistics().DownloadedSize);
             Assert.Contains("State:Success", u.Dump());
-            Assert.Contains((800000 + indexSizes) + "/800000", u.Dump());
+            Assert.Contains("800000/800000", u.Dump());
 
             var requests = mServer.Requests.Count;
             var again = updater(mFs, "ui", "sound");
@@ -88,34 +88,48 @@ namespace Blaze.Tests
             var a = bytes(1000, 1);
             index("ui", a, bytes(500, 2));
             File.Delete(mDir + "/site/bfs/objects/" + sha1(a));
+            var worker = mFs.GetWorker("objects/" + sha1(a));
+            worker.ResServer = mServer.Url;
+            worker.Run();
+            var second = worker.Run();
             // The worker retries after 1, 2 and 3 s, then gives up.
             Assert.Equal(S.Fail, run(silent(mFs, "ui")));
             Assert.True(mFs.CheckObject(sha1(bytes(500, 2)), true));
+            // A caller that waited on the failed download fails too.
+            waitFor(() => second.IsCompleted);
+            Assert.True(second.IsFaulted);
         }
 
         [Fact]
         public void AThirdUpdaterWaitsInTheQueueAndStartsWhenOneEnds()
         {
             index("ui", bytes(1000, 1));
-            var u = Enumerable.Range(0, 4).Select(i => updater(new FileSystem(mDir + "/q" + i), "ui")).ToArray();
-            u[2].Silent = u[3].Silent = true;
+            var u = Enumerable.Range(0, 5).Select(i => updater(new FileSystem(mDir + "/q" + i), "ui")).ToArray();
+            u[2].Silent = u[3].Silent = u[4].Silent = true;
             u[0].Start();
             u[1].Start();
             waitFor(() => u[0].State == S.Pending && u[1].State == S.Pending);
             u[2].Start();
             u[3].Start();
+            u[4].Start();
             Assert.Equal(S.Queued, u[2].State);
             u[3].Stop();
             Assert.Equal(S.QueuedStop, u[3].State);
+            // Started again, it keeps its one place in the queue.
             u[3].Start();
-            Assert.Equal(S.Idle, u[3].State);
+            Assert.Equal(S.Queued, u[3].State);
+            Assert.Throws<InvalidOperationException>(() => u[3].Start());
+            u[4].Stop();
 
-            u[0].Confirm();
-            waitFor(() => u[0].IsDone && u[2].IsDone);
+            // A Stop while waiting for Confirm frees the slot.
+            u[0].Stop();
+            waitFor(() => u[2].IsDone);
             Assert.Equal(S.Success, u[2].State);
-            // u[3] stays in the queue after its mark is cleared, so it too runs once a slot frees.
             u[1].Confirm();
-            waitFor(() => u.All(x => x.IsDone));
+            waitFor(() => u[1].IsDone && u[3].IsDone);
+            // Stopped while queued, u[4] is dropped from the queue and never runs.
+            waitFor(() => u[4].State == S.Idle);
+            Assert.False(Directory.Exists(mDir + "/q4"));
         }
 
         private Updater updater(FileSystem fs, params string[] names)
@@ -163,8 +177,8 @@ namespace Blaze.Tests
             File.WriteAllBytes(path, data);
         }
 
-        // Serves the objects and an index of them; gives the sizes of indexes/NAME and its object.
-        private int index(string name, params byte[][] objects)
+        // Serves the objects and an index of them.
+        private void index(string name, params byte[][] objects)
         {
             foreach (var o in objects)
             {
@@ -174,7 +188,6 @@ namespace Blaze.Tests
             write(mDir + "/site/bfs/objects/" + sha1(body), body);
             var pointer = Encoding.UTF8.GetBytes(sha1(body) + "\n");
             write(mDir + "/site/bfs/indexes/" + name, pointer);
-            return body.Length + pointer.Length;
         }
     }
 }

@@ -67,7 +67,7 @@ namespace Blaze.FileSystems
         /// <summary>
         ///   自用的具体worker
         /// </summary>
-        private readonly ConcurrentBag<Worker> mWorkers = new ConcurrentBag<Worker>();
+        private ConcurrentBag<Worker> mWorkers = new ConcurrentBag<Worker>();
 
         private string mResServer;
 
@@ -147,8 +147,7 @@ namespace Blaze.FileSystems
         /// </summary>
         public Statistics GetStatistics()
         {
-            // Sums over every worker ever handed out, including index downloads, so the downloaded
-            // total can exceed mTotalSize.
+            // Sums over the object downloads of the current run; index downloads are not counted.
             int speed = 0;
             var downloadedSize = 0;
             foreach (var worker in mWorkers)
@@ -193,36 +192,40 @@ namespace Blaze.FileSystems
         /// </summary>
         public void Start()
         {
-            // A Stop while queued only marks QueuedStop; the next Start clears the mark to Idle
-            // and returns without starting.
-            if (State == Statement.QueuedStop)
+            // Taken with the finally block of run, so no updater is queued after the queue drained.
+            lock (mQueuedUpdaters)
             {
-                State = Statement.Idle;
-                return;
-            }
+                // A Stop while queued only marks QueuedStop and leaves the updater in the queue;
+                // the next Start clears the mark, so it starts in its turn.
+                if (State == Statement.QueuedStop)
+                {
+                    State = Statement.Queued;
+                    return;
+                }
 
-            // Only Idle, Fail or Success may start; restarting while Fetch, Pending, Download or
-            // Check throws.
-            if (State != Statement.Idle
-                && State != Statement.Fail
-                && State != Statement.Success)
-            {
-                throw new InvalidOperationException();
-            }
+                // Only Idle, Fail or Success may start; restarting while Queued, Fetch, Pending,
+                // Download or Check throws.
+                if (State != Statement.Idle
+                    && State != Statement.Fail
+                    && State != Statement.Success)
+                {
+                    throw new InvalidOperationException();
+                }
 
-            // Silent updaters auto-confirm; otherwise mConfirmed is reset and run waits in
-            // Pending for Confirm.
-            mConfirmed = Silent;
-            // At most mMaxWorkerCount updaters run at once; later ones wait in the static queue
-            // and are started from the finally block of a finishing run.
-            if (mWorkingCount >= mMaxWorkerCount)
-            {
-                State = Statement.Queued;
-                mQueuedUpdaters.Enqueue(this);
-            }
-            else
-            {
-                doWork();
+                // Silent updaters auto-confirm; otherwise mConfirmed is reset and run waits in
+                // Pending for Confirm.
+                mConfirmed = Silent;
+                // At most mMaxWorkerCount updaters run at once; later ones wait in the static queue
+                // and are started from the finally block of a finishing run.
+                if (mWorkingCount >= mMaxWorkerCount)
+                {
+                    State = Statement.Queued;
+                    mQueuedUpdaters.Enqueue(this);
+                }
+                else
+                {
+                    doWork();
+                }
             }
         }
 
@@ -244,8 +247,8 @@ namespace Blaze.FileSystems
                 return;
             }
 
-            // Cancels the token that the semaphore wait and the final WaitAll observe; State is
-            // set to Idle right away, without waiting for run to stop.
+            // Cancels the token that the Pending wait, the semaphore wait and the final WaitAll
+            // observe; State is set to Idle right away, without waiting for run to stop.
             mCancelSource.Cancel();
             State = Statement.Idle;
         }
@@ -365,9 +368,10 @@ namespace Blaze.FileSystems
 
                     State = Statement.Pending;
                     // Polls every 10 ms until Confirm, giving the caller a chance to show
-                    // TotalSize before anything is downloaded.
+                    // TotalSize before anything is downloaded; a Stop ends the wait.
                     while (!mConfirmed)
                     {
+                        mCancelSource.Token.ThrowIfCancellationRequested();
                         Thread.Sleep(10); // 等待总数据量统计，准备下载
                     }
 
@@ -380,6 +384,7 @@ namespace Blaze.FileSystems
                              );
 
                     State = Statement.Download;
+                    mWorkers = new ConcurrentBag<Worker>();
                     var tasks = new List<Task>(pendingFiles.Count);
                     using (var semaphore = new SemaphoreSlim(MaxParallel))
                     {
@@ -449,6 +454,10 @@ namespace Blaze.FileSystems
                 State = Statement.Fail;
                 mLog.Error(string.Format("[Updater]下载索引清单异常：{0}", ex.Flatten()));
             }
+            catch (OperationCanceledException)
+            {
+                // Stopped: Stop has set the state to Idle already.
+            }
             catch (Exception ex)
             {
                 State = Statement.Fail;
@@ -458,22 +467,30 @@ namespace Blaze.FileSystems
             {
                 // start next updater in queue
                 mLog.Info("[Updater]准备下一组updater 1");
-                // Frees this slot before starting one queued updater, which increments the count
-                // again in doWork.
-                Interlocked.Decrement(ref mWorkingCount);
-                mLog.Info("[Updater]准备下一组updater 2");
-                // The loop keeps trying until a dequeue succeeds or the queue is empty; at most
-                // one queued updater is started per finishing run.
-                while (mQueuedUpdaters.Count > 0)
+                lock (mQueuedUpdaters)
                 {
-                    Updater updater;
-                    if (mQueuedUpdaters.TryDequeue(out updater))
+                    // Frees this slot before starting one queued updater, which increments the count
+                    // again in doWork.
+                    Interlocked.Decrement(ref mWorkingCount);
+                    mLog.Info("[Updater]准备下一组updater 2");
+                    // The loop keeps trying until a dequeue succeeds or the queue is empty; at most
+                    // one queued updater is started per finishing run.
+                    while (mQueuedUpdaters.Count > 0)
                     {
-                        mLog.Info("[Updater]下一组更新开始");
-                        // doWork is called directly, so an updater marked QueuedStop still starts
-                        // here.
-                        updater.doWork();
-                        break;
+                        Updater updater;
+                        if (mQueuedUpdaters.TryDequeue(out updater))
+                        {
+                            // One stopped while queued is dropped here, not started.
+                            if (updater.State == Statement.QueuedStop)
+                            {
+                                updater.State = Statement.Idle;
+                                continue;
+                            }
+
+                            mLog.Info("[Updater]下一组更新开始");
+                            updater.doWork();
+                            break;
+                        }
                     }
                 }
             }

@@ -69,12 +69,14 @@ namespace Blaze.FileSystems
             }
 
             // A second caller polls rather than awaiting, then clears mTask so a later call starts
-            // afresh if the file is still missing.
-            while (!mTask.IsCompleted) {
+            // afresh if the file is still missing, and meets the download's failure or cancellation.
+            var task = mTask;
+            while (!task.IsCompleted) {
                 await Task.Yield();
             }
 
             mTask = null;
+            await task;
 
             return mFullPath;
         }
