@@ -61,6 +61,12 @@ namespace Blaze.Tests
                 AssetLoaderPool.Put(loader);
                 Assert.True(loader.IsDisposed && bundle == null);
             }
+
+            var waiting = AssetLoaderPool.Get<MemoryAssetBundleLoader>("m").SetBytes(new byte[] { 1 }).AsAsync().FluentStart();
+            Engine.Frame();
+            AssetLoaderPool.Put(waiting);
+            Engine.RunFrames(10);
+            Assert.False(waiting.IsDone);
         }
 
         [Fact]
@@ -105,6 +111,25 @@ namespace Blaze.Tests
                 Assert.False(SceneManager.GetSceneByName("Level").IsValid());
                 Assert.True(bundleLoader.IsDisposed && bundleLoader.AssetBundle == null);
             }
+
+            // A missing bundle fails the scene; put back early or after a failure, the bundle loader goes back too.
+            var exceptions = new List<string>();
+            Application.LogCallback onLog = (message, stack, type) => { if (type == LogType.Exception) exceptions.Add(message); };
+            Application.logMessageReceived += onLog;
+            foreach (var uri in new[] { "none:Level", "level:Level" })
+            {
+                var loader = AssetLoaderPool.Get<SceneLoader>(uri).AsAsync().FluentStart();
+                Engine.Frame();
+                var bundleLoader = AssetLoaderPool.Get<AssetBundleLoader>(uri.Split(':')[0]);
+                AssetLoaderPool.Put(bundleLoader);
+                if (uri.StartsWith("none")) Run(() => loader.IsDone);
+                AssetLoaderPool.Put(loader);
+                Engine.RunFrames(10);
+                Assert.True(bundleLoader.IsDisposed && !SceneManager.GetSceneByName("Level").IsValid());
+                Assert.Equal(uri.StartsWith("none"), loader.IsDone && loader.Error != null);
+            }
+            Application.logMessageReceived -= onLog;
+            Assert.Empty(exceptions);
         }
 
         [Fact]

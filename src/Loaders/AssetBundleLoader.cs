@@ -41,6 +41,11 @@ namespace Blaze.Loaders
             {
                 AssetBundle.Unload(true);
             }
+            else if (mCreateRequest != null && mCreateRequest.assetBundle != null)
+            {
+                // Disposed while loading: the bundle still comes, and is unloaded here.
+                mCreateRequest.assetBundle.Unload(true);
+            }
 
             base.OnDispose();
         }

@@ -17,6 +17,8 @@ namespace Blaze.Loaders
 
         private AssetBundleCreateRequest mCreateRequest;
 
+        private Coroutine mRunner;
+
         public AssetBundle AssetBundle { get { return (AssetBundle) Result; } }
 
         /// <summary>
@@ -48,9 +50,20 @@ namespace Blaze.Loaders
         /// </summary>
         protected override void OnDispose()
         {
+            if (mRunner != null)
+            {
+                CoroutineManager.Stop(mRunner);
+                mRunner = null;
+            }
+
             if (AssetBundle != null)
             {
                 AssetBundle.Unload(true);
+            }
+            else if (mCreateRequest != null && mCreateRequest.assetBundle != null)
+            {
+                // Disposed while loading: the bundle still comes, and is unloaded here.
+                mCreateRequest.assetBundle.Unload(true);
             }
 
             mBytes = null;
@@ -65,7 +78,8 @@ namespace Blaze.Loaders
                 case LoadAssetMode.Sync:
                     // The byte array is dropped once the bundle is made, so the loader does not
                     // keep a second copy of the data alive.
-                    Finish(null, AssetBundle.LoadFromMemory(mBytes));
+                    var assetBundle = AssetBundle.LoadFromMemory(mBytes);
+                    Finish(assetBundle == null ? "load from memory failed" : null, assetBundle);
                     mBytes = null;
                     break;
                 case LoadAssetMode.Async:
@@ -78,7 +92,7 @@ namespace Blaze.Loaders
                         Finish("create from memory failed");
                         return;
                     }
-                    CoroutineManager.StartNew(wait(mCreateRequest));
+                    mRunner = CoroutineManager.StartNew(wait(mCreateRequest));
                     break;
                 default:
                     throw new ArgumentOutOfRangeException();
@@ -91,7 +105,7 @@ namespace Blaze.Loaders
             {
                 yield return null;
             }
-            Finish(null, req.assetBundle);
+            Finish(req.assetBundle == null ? "create from memory failed" : null, req.assetBundle);
             mBytes = null;
         }
     }

@@ -52,7 +52,11 @@ namespace Blaze.Loaders
         public override void OnPut()
         {
             base.OnPut();
-            SceneManager.UnloadSceneAsync(mLoadedScene);
+            // No scene to unload while it is still loading or after a failure.
+            if (mLoadedScene.IsValid())
+            {
+                SceneManager.UnloadSceneAsync(mLoadedScene);
+            }
             if (mAssetBundleLoader != null)
             {
                 AssetLoaderPool.Put(mAssetBundleLoader);
@@ -81,6 +85,18 @@ namespace Blaze.Loaders
             while (!mAssetBundleLoader.IsDone)
             {
                 yield return null;
+
+                // Put back meanwhile: the bundle loader is already back in the pool.
+                if (IsDisposed)
+                {
+                    yield break;
+                }
+            }
+
+            if (!mAssetBundleLoader.IsOk)
+            {
+                Finish(mAssetBundleLoader.Error);
+                yield break;
             }
 
             yield return CoroutineManager.StartNew(loadScene());
@@ -108,6 +124,13 @@ namespace Blaze.Loaders
             // The scene is looked up by name after loading. With several loaded scenes of the same
             // name, the lookup can return a different one.
             mLoadedScene = SceneManager.GetSceneByName(SceneName);
+            // Put back while the scene loaded: nothing holds it any more.
+            if (IsDisposed)
+            {
+                SceneManager.UnloadSceneAsync(mLoadedScene);
+                yield break;
+            }
+
             Finish(null, mLoadedScene);
         }
     }

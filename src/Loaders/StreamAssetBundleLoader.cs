@@ -56,6 +56,11 @@ namespace Blaze.Loaders
                 // Unloads the bundle and everything loaded from it.
                 AssetBundle.Unload(true);
             }
+            else if (mCreateRequest != null && mCreateRequest.assetBundle != null)
+            {
+                // Disposed while loading: the bundle still comes, and is unloaded here.
+                mCreateRequest.assetBundle.Unload(true);
+            }
 
             mStream = null;
 
@@ -67,7 +72,8 @@ namespace Blaze.Loaders
             switch (Mode)
             {
                 case LoadAssetMode.Sync:
-                    Finish(null, AssetBundle.LoadFromStream(mStream));
+                    var assetBundle = AssetBundle.LoadFromStream(mStream);
+                    Finish(assetBundle == null ? "load from stream failed" : null, assetBundle);
                     break;
                 case LoadAssetMode.Async:
                     mCreateRequest = AssetBundle.LoadFromStreamAsync(mStream);
@@ -93,7 +99,7 @@ namespace Blaze.Loaders
                 yield return null;
             }
 
-            Finish(null, req.assetBundle);
+            Finish(req.assetBundle == null ? "create from stream failed" : null, req.assetBundle);
         }
     }
 }

@@ -92,6 +92,7 @@ namespace Blaze.Loaders
             }
 
             mRetryCount      = 0;
+            UnityWebRequest?.Dispose();
             UnityWebRequest = null;
         }
 
@@ -163,6 +164,11 @@ namespace Blaze.Loaders
                     continue;
                 }
                 var loader = mPendingLoaders.Dequeue();
+                // One disposed while it waited in the queue is dropped.
+                if (loader.IsDisposed)
+                {
+                    continue;
+                }
                 loader.mLoaderCoroutine = CoroutineManager.StartNew(loader.Run());
             }
         }

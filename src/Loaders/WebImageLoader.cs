@@ -27,6 +27,7 @@ namespace Blaze.Loaders
 
         private string                     mCachePath;
         private Coroutine                  mCoroutine;
+        private UnityWebRequest            mLocalRequest;
         private int                        mMaxRetry;
         private Sprite                     mSprite;
         private UnityWebRequestTextureLoader mWebTextureLoader;
@@ -93,6 +94,12 @@ namespace Blaze.Loaders
                 mCoroutine = null;
             }
 
+            if (mLocalRequest != null)
+            {
+                mLocalRequest.Dispose();
+                mLocalRequest = null;
+            }
+
             mSprite       = null;
             mCachePath    = null;
 
@@ -118,9 +125,9 @@ namespace Blaze.Loaders
 
         private static string calculateHashString(string url)
         {
-            // Characters outside ASCII turn into '?', so URLs that differ only in those characters
-            // share one cache file.
-            var bytes = Encoding.ASCII.GetBytes(url);
+            // UTF-8, so URLs that differ only in characters outside ASCII get cache files of their
+            // own; an ASCII URL gives the same bytes as in ASCII.
+            var bytes = Encoding.UTF8.GetBytes(url);
             var computed = mMd5.ComputeHash(bytes);
             var builder = new StringBuilder(computed.Length * 2);
             for (int i = 0; i < computed.Length; i++)
@@ -158,7 +165,13 @@ namespace Blaze.Loaders
                 // The 2x2 size is a placeholder, since LoadImage resizes the texture. Passing true
                 // to LoadImage makes the result non-readable.
                 var texture2D = new Texture2D(2, 2, TextureFormat.RGB24, false);
-                texture2D.LoadImage(bytes, true);
+                // A cache file that does not decode is removed, so the next load downloads again.
+                if (!texture2D.LoadImage(bytes, true))
+                {
+                    File.Delete(mCachePath);
+                    Finish("load image failed " + mCachePath);
+                    return;
+                }
                 Finish(null, texture2D);
             }
             else
@@ -170,19 +183,24 @@ namespace Blaze.Loaders
         private IEnumerator loadFromLocalAsync()
         {
             string path = mCachePath;
-            UnityWebRequest request = UnityWebRequestTexture.GetTexture(path, true);
+            // Kept so that a dispose while it runs disposes it too.
+            UnityWebRequest request = mLocalRequest = UnityWebRequestTexture.GetTexture(path, true);
             // Turns the localhost URL built from a bare path into a file URL so the cached file is
             // read from disk.
             request.url = request.url.Replace("http://localhost", "file://");
             yield return request.SendWebRequest();
-            if (string.IsNullOrEmpty(request.error))
+            mLocalRequest = null;
+            using (request)
             {
-                var texture2D = ((DownloadHandlerTexture)request.downloadHandler).texture;
-                Finish(null, texture2D);
-            }
-            else
-            {
-                Finish(request.error);
+                if (string.IsNullOrEmpty(request.error))
+                {
+                    var texture2D = ((DownloadHandlerTexture)request.downloadHandler).texture;
+                    Finish(null, texture2D);
+                }
+                else
+                {
+                    Finish(request.error);
+                }
             }
         }
 

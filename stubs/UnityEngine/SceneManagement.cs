@@ -1,7 +1,7 @@
 // Stand-in for the Unity engine (not Unity's code): the scene manager records loaded scenes by
 // name; no scene files exist. A load takes effect at the start of the next frame; a single load
 // destroys every object not kept with DontDestroyOnLoad, as in the engine. Until then the scene
-// can be found by name, not yet loaded.
+// can be found by name, not yet loaded. Unloading an invalid scene throws, as in the engine.
 using System.Collections.Generic;
 using System.Linq;
 
@@ -52,6 +52,7 @@ namespace UnityEngine.SceneManagement
 
         public static AsyncOperation UnloadSceneAsync(Scene scene)
         {
+            if (!scene.IsValid()) throw new System.ArgumentException("Scene to unload is invalid");
             mLoaded.Remove(scene.name);
             return new AsyncOperation { progress = 1, isDone = true };
         }
