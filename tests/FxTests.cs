@@ -74,6 +74,8 @@ namespace Blaze.Tests
             top.backgroundColor = new Color32(200, 0, 0, 255);
             var bottom = new GameObject("Bottom").AddComponent<Camera>();
             bottom.backgroundColor = new Color32(0, 0, 200, 255);
+            var own = new RenderTexture(4, 2, 0);
+            bottom.targetTexture = own;
 
             var panel = new GameObject("Panel");
             var renderer = panel.AddComponent<MeshRenderer>();
@@ -87,6 +89,7 @@ namespace Blaze.Tests
             Assert.True(renderer.enabled);
             Assert.Equal((10, 5), (texture.width, texture.height));
             Assert.Null(top.targetTexture);
+            Assert.Same(own, bottom.targetTexture);
             // The higher camera renders last, so its colour is what the capture holds.
             Assert.All(effect.Processed.Single(), p => Assert.Equal((200, 0, 0), (p.r, p.g, p.b)));
 

@@ -61,6 +61,8 @@ namespace Blaze.FX
                 // shown.
                 mMeshRenderer.enabled = false;
                 Strength = 0;
+                // So the new capture is uploaded even when the last strength was 0 too.
+                mLastStrength = -1;
             }
 
             mCoroutine = CoroutineManager.StartNew(applyEffect());
@@ -129,9 +131,13 @@ namespace Blaze.FX
             var width = (int)(Screen.width * SampleLevel);
             var height = (int)(Screen.height * SampleLevel);
 
-            if (Texture == null) {
-                // The texture and blur buffers are made once; a later re-capture at a different
-                // screen size keeps the old sizes.
+            if (Texture == null || Texture.width != width || Texture.height != height) {
+                // The texture, render target and blur buffers are made again when the screen size
+                // changed since the last capture.
+                Destroy(Texture);
+                RenderTexture.ReleaseTemporary(mRenderTexture);
+                mRenderTexture = null;
+                mModifiedPixels = null;
                 Texture = new Texture2D(width, height, TextureFormat.RGB24, false);
                 mStackBlur = new StackBlur(Texture.width, Texture.height, MaxStrength);
             }
@@ -151,11 +157,12 @@ namespace Blaze.FX
 
             for (var i = 0; i < mCameras.Count; ++i) {
                 var camera = mCameras[i];
+                var targetTexture = camera.targetTexture;
                 camera.targetTexture = mRenderTexture;
                 camera.Render();
-                // Each camera's target is cleared right after rendering so it goes back to drawing
-                // to the screen.
-                camera.targetTexture = null;
+                // Each camera's own target is set back right after rendering, the screen's being
+                // null.
+                camera.targetTexture = targetTexture;
             }
 
             Texture.ReadPixels(new Rect(0, 0, width, height), 0, 0, false);
@@ -182,6 +189,7 @@ namespace Blaze.FX
         private void OnDestroy()
         {
             RenderTexture.ReleaseTemporary(mRenderTexture);
+            Destroy(Texture);
         }
     }
 }

@@ -10,6 +10,9 @@ namespace Blaze.FX
         [Range(0, 20)]
         public int Strengh = 5;
 
+        private Texture2D mClone;
+        private Material mMaterial;
+
         // Use this for initialization
         private void Start()
         {
@@ -18,7 +21,7 @@ namespace Blaze.FX
             var original = (Texture2D)renderer.sharedMaterial.mainTexture;
 
             // Blurs a copy, so the shared source texture is left unchanged.
-            var clone = (Texture2D)Instantiate(original);
+            var clone = mClone = (Texture2D)Instantiate(original);
             var width = (int)(original.width * SampleLevel);
             var height = (int)(original.height * SampleLevel);
             TextureScale.Point(clone, width, height);
@@ -36,10 +39,17 @@ namespace Blaze.FX
 
             // A new material instance keeps the blurred texture off the shared material that other
             // renderers use.
-            renderer.material = new Material(renderer.sharedMaterial)
+            renderer.material = mMaterial = new Material(renderer.sharedMaterial)
                                 {
                                     mainTexture = clone
                                 };
+        }
+
+        // The copy and the material made at Start go with the component.
+        private void OnDestroy()
+        {
+            Destroy(mClone);
+            Destroy(mMaterial);
         }
     }
 }
