@@ -33,10 +33,12 @@ namespace Blaze
 
         /// <summary>
         /// The Lua handler receives the provider name first, so one function can serve every SDK.
+        /// With no handler (none found by Init, or the wrapper destroyed meanwhile) the event is
+        /// dropped.
         /// </summary>
         public void SendToGame(string eventName, object args = null)
         {
-            MainThreadFiber.Execute(() => { mHandler.Action(ProviderName, eventName, args); });
+            MainThreadFiber.Execute(() => { mHandler?.Action(ProviderName, eventName, args); });
         }
 
         protected virtual void OnDispose()
