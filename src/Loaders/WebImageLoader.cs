@@ -190,18 +190,17 @@ namespace Blaze.Loaders
             request.url = request.url.Replace("http://localhost", "file://");
             yield return request.SendWebRequest();
             mLocalRequest = null;
-            using (request)
+            if (string.IsNullOrEmpty(request.error))
             {
-                if (string.IsNullOrEmpty(request.error))
-                {
-                    var texture2D = ((DownloadHandlerTexture)request.downloadHandler).texture;
-                    Finish(null, texture2D);
-                }
-                else
-                {
-                    Finish(request.error);
-                }
+                var texture2D = ((DownloadHandlerTexture)request.downloadHandler).texture;
+                Finish(null, texture2D);
             }
+            else
+            {
+                Finish(request.error);
+            }
+
+            request.Dispose();
         }
 
         private void loadFromRemote()
