@@ -58,9 +58,8 @@ namespace Blaze.FX
             var h = mHeight;
             var wm = w - 1;
             var hm = h - 1;
-            var wh = w * h;
             var div = radius + radius + 1;
-            int sum;
+            int stackStart;
             int x, y, i, p, yi, yw;
             int rSum, gSum, bSum, rOutSum, gOutSum, bOutSum, rInSum, gInSum, bInSum;
 
@@ -87,8 +86,7 @@ namespace Blaze.FX
                 for (i = -radius; i <= radius; i++) {
                     // Pixels left of the row are clamped to column 0, so edges repeat their first
                     // pixel.
-                    var temp = pixels[yi + Math.Min(wm, Math.Max(i, 0))];
-                    var color = temp;
+                    var color = pixels[yi + Math.Min(wm, Math.Max(i, 0))];
                     mStack[i + radius] = color;
 
                     var rbs = radiusPlusOne - Math.Abs(i);
@@ -118,8 +116,8 @@ namespace Blaze.FX
                     gSum -= gOutSum;
                     bSum -= bOutSum;
 
-                    sum = stackpointer - radius + div;
-                    var color = mStack[sum % div];
+                    stackStart = stackpointer - radius + div;
+                    var color = mStack[stackStart % div];
                     rOutSum -= color.r;
                     gOutSum -= color.g;
                     bOutSum -= color.b;
@@ -127,12 +125,11 @@ namespace Blaze.FX
                     if (y == 0) {
                         // Clamped right-hand index, computed on the first row and reused for all
                         // rows.
-                        mVmin[x] = Math.Min(x + radius + 1, wm);
+                        mVmin[x] = Math.Min(x + radiusPlusOne, wm);
                     }
 
-                    var temp = pixels[yw + mVmin[x]];
-                    mStack[sum % div] = temp;
-                    color = temp;
+                    color = pixels[yw + mVmin[x]];
+                    mStack[stackStart % div] = color;
 
                     rInSum += color.r;
                     gInSum += color.g;
@@ -204,8 +201,8 @@ namespace Blaze.FX
                     gSum -= gOutSum;
                     bSum -= bOutSum;
 
-                    sum = stackpointer - radius + div;
-                    var color = mStack[sum % div];
+                    stackStart = stackpointer - radius + div;
+                    var color = mStack[stackStart % div];
 
                     rOutSum -= color.r;
                     gOutSum -= color.g;
@@ -219,7 +216,7 @@ namespace Blaze.FX
                     p = x + mVmin[y];
 
                     color = new Color32((byte)mR[p], (byte)mG[p], (byte)mB[p], 1);
-                    mStack[sum % div] = color;
+                    mStack[stackStart % div] = color;
 
                     rInSum += color.r;
                     gInSum += color.g;

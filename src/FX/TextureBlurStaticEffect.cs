@@ -21,7 +21,7 @@ namespace Blaze.FX
             var original = (Texture2D)renderer.sharedMaterial.mainTexture;
 
             // Blurs a copy, so the shared source texture is left unchanged.
-            var clone = mClone = (Texture2D)Instantiate(original);
+            var clone = mClone = Instantiate(original);
             var width = (int)(original.width * SampleLevel);
             var height = (int)(original.height * SampleLevel);
             TextureScale.Point(clone, width, height);
