@@ -1,4 +1,3 @@
-using Blaze;
 using Blaze.Logging;
 using System;
 using System.Collections.Concurrent;
@@ -323,10 +322,9 @@ namespace Blaze.FileSystems
 
             try
             {
-                var pendingTaskArray = pendingTasks.ToArray();
                 // One Timeout bound (15 s by default) covers all missing index downloads together,
                 // not each one.
-                if (!Task.WaitAll(pendingTaskArray, Timeout))
+                if (!Task.WaitAll(pendingTasks.ToArray(), Timeout))
                 {
                     mLog.Error("[Updater]下载索引清单超时");
                     State = Statement.Fail;
@@ -390,10 +388,9 @@ namespace Blaze.FileSystems
                     {
                         foreach (var entry in pendingFiles.Values)
                         {
-                            var semaphore1 = semaphore;
                             // Blocks the loop until a slot frees, so at most MaxParallel object
                             // downloads run at once; throws OperationCanceledException on Stop.
-                            semaphore1.Wait(mCancelSource.Token);
+                            semaphore.Wait(mCancelSource.Token);
                             var task = getWorker("objects/" + entry.HashedPath).Run()
                                        .ContinueWith(
                                                      t =>
@@ -401,7 +398,7 @@ namespace Blaze.FileSystems
                                                          // Released in a continuation so the slot is freed
                                                          // whether the download succeeded, failed or was
                                                          // cancelled.
-                                                         semaphore1.Release();
+                                                         semaphore.Release();
                                                      }
                                                     );
                             tasks.Add(task);

@@ -1,4 +1,3 @@
-using Blaze;
 using Blaze.Logging;
 using System;
 using System.IO;
@@ -185,11 +184,9 @@ namespace Blaze.FileSystems
                         continue;
                     }
 
-                    {
-                        var errorMsg = "[Worker]落地失败：" + ex.Message + " " + url;
-                        mLog.Error(errorMsg);
-                        throw new ApplicationException(errorMsg);
-                    }
+                    var errorMsg = "[Worker]落地失败：" + ex.Message + " " + url;
+                    mLog.Error(errorMsg);
+                    throw new ApplicationException(errorMsg);
                 } catch (Exception ex) {
                     var errorMsg = "[Worker]其他异常：" + ex.GetType().Name + " " + ex.Message + " " + url + " " + ex.StackTrace;
                     mLog.Error(errorMsg);
