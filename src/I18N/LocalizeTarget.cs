@@ -62,10 +62,10 @@ namespace Blaze.I18N
 
     public abstract class LocalizeTargetDescriptor<T> : LocalizeTargetDescriptor where T : LocalizeTarget
     {
-        public override LocalizeTarget CreateTarget(Localize cmp)
+        public override LocalizeTarget CreateTarget(Localize localize)
         {
             // Adds a new T component each call, so calling it twice creates duplicate targets.
-            return (LocalizeTarget)cmp.gameObject.AddComponent<T>();
+            return localize.gameObject.AddComponent<T>();
         }
 
         public override System.Type GetTargetType()
