@@ -182,9 +182,8 @@ namespace Blaze.Loaders
 
         private IEnumerator loadFromLocalAsync()
         {
-            string path = mCachePath;
             // Kept so that a dispose while it runs disposes it too.
-            UnityWebRequest request = mLocalRequest = UnityWebRequestTexture.GetTexture(path, true);
+            UnityWebRequest request = mLocalRequest = UnityWebRequestTexture.GetTexture(mCachePath, true);
             // Turns the localhost URL built from a bare path into a file URL so the cached file is
             // read from disk.
             request.url = request.url.Replace("http://localhost", "file://");
